@@ -232,13 +232,14 @@ namespace RalleRia
                     switch (polyDeviceStatus)
                     {
                         case (int)Polysta.STA_INIT:
+                        case (int)Polysta.STA_HOMMING:
                             return (int)Polymsg.MSG_DEVICE_INIT;
                         case (int)Polysta.STA_RUNNING:
                             return (int)Polymsg.MSG_DEVICE_BUSY;
                         case (int)Polysta.STA_READY:
                             return (int)Polymsg.MSG_DEVICE_READY;
                         case (int)Polysta.STA_ALARM:
-                            return (int)Polymsg.ERR_COMM_CONN_LOST;
+                            return (int)Polymsg.ERR_DEVICE;
                         default:
                             return (int)Polymsg.ERR_COMM_CONN_LOST;
                     }
@@ -372,6 +373,7 @@ namespace RalleRia
                 if (res == (int)Polymsg.MSG_NO_ERROR)
                 {
                     bScanWaveEnable = true;
+                    ScanRunning = true;
                     ScanWaveThread = new System.Threading.Thread(TaskScanWave);
                     ScanWaveThread.Start();
                     return (int)Polymsg.MSG_NO_ERROR;
@@ -419,9 +421,9 @@ namespace RalleRia
 
             //파장 배열 생성
             if (ScanEnd > ScanStart)
-                waveCnt = (int)((ScanEnd - ScanStart) / ScanStep);
+                waveCnt = (int)Math.Round((ScanEnd - ScanStart) / ScanStep, 6);
             else
-                waveCnt = (int)((ScanStart - ScanEnd) / ScanStep);
+                waveCnt = (int)Math.Round((ScanStart - ScanEnd) / ScanStep, 6);
             wavelist = new double[waveCnt + 1];
 
             for (command = 0; command <= waveCnt; command++)
@@ -491,7 +493,7 @@ namespace RalleRia
                     {
                         foreach (string item in poly.waveData[indexw].Split(','))
                         {
-                            if( Convert.ToDouble(item.Split(':')[0]) ==fwhm)
+                            if( Convert.ToDouble(item.Split(':')[0], CultureInfo.InvariantCulture) ==fwhm)
                             {
                                 try
                                 {
@@ -575,6 +577,7 @@ namespace RalleRia
                 sPort.StopBits = StopBits.One;
                 sPort.ReadTimeout = 500;
                 sPort.WriteTimeout = 500;
+                sPort.DataReceived -= new SerialDataReceivedEventHandler(sPort_DataReceived);
                 sPort.DataReceived += new SerialDataReceivedEventHandler(sPort_DataReceived);
                 sPort.Open();
 

@@ -14,6 +14,7 @@ namespace System.IO.Ports
         const string DevicePort = "COM2";
         static readonly string[] deviceInfo = { "POLY-S1", "SN0001", "500-510" };    // INFO 0, 1, 2
         static readonly int[] wheels = new int[6];  // f1, f2, f3, f1w, f2w, f4w: the device's state
+        public static int Status = (int)RalleRia.Polysta.STA_READY;   // what STA ? reports; a test may set another
 
         readonly Queue<byte> received = new Queue<byte>();
         readonly StringBuilder command = new StringBuilder();
@@ -132,7 +133,7 @@ namespace System.IO.Ports
                 if (p.Length == 2 && p[0] == "INFO" && int.TryParse(p[1], out n) && n >= 0 && n < deviceInfo.Length)
                     return cmd + " " + deviceInfo[n];
                 if (cmd == "STA ?")
-                    return "STA " + (int)RalleRia.Polysta.STA_READY;
+                    return "STA " + Status;
                 if (p.Length == 3 && p[0] == "GO" && p[1] == "6")
                 {
                     string[] pos = p[2].Split(',');

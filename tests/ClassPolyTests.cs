@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.IO.Ports;
 using System.Threading;
 using Xunit;
 
@@ -25,6 +27,7 @@ namespace RalleRia
         public void Dispose()
         {
             poly.Disconnect();
+            SerialPort.Status = (int)Polysta.STA_READY;
             Console.SetOut(console);
             File.Delete(tempFile);
         }
@@ -44,7 +47,8 @@ namespace RalleRia
         string WaveFile(string firstLine)
         {
             WATCrypt crypt = new WATCrypt("KEY8CHAR");
-            File.WriteAllLines(tempFile, new[] { crypt.Encrypt(firstLine), crypt.Encrypt("505.0,20:1:2:3:4:5:6") });
+            File.WriteAllLines(tempFile, new[] { crypt.Encrypt(firstLine),
+                crypt.Encrypt("505.0,20:1:2:3:4:5:6,12.5:7:8:9:1:2:3"), crypt.Encrypt("504.8,20:11:12:13:1:2:3") });
             return tempFile;
         }
 
@@ -66,12 +70,16 @@ namespace RalleRia
             Assert.Equal(new[] { "POLY-S1", "SN0001", "500-510" }, new[] { model, serial, range });
         }
 
-        [Fact]
-        public void GetDeviceStatus_ReportsAReadyDevice()
+        [Theory]
+        [InlineData((int)Polysta.STA_READY, (int)Polymsg.MSG_DEVICE_READY)]
+        [InlineData((int)Polysta.STA_HOMMING, (int)Polymsg.MSG_DEVICE_INIT)]
+        [InlineData((int)Polysta.STA_ALARM, (int)Polymsg.ERR_DEVICE)]
+        public void GetDeviceStatus_ReportsTheDevicesStatus(int status, int code)
         {
             Connect();
+            SerialPort.Status = status;
 
-            Assert.Equal((int)Polymsg.MSG_DEVICE_READY, Shown(poly.GetDeviceStatus()));
+            Assert.Equal(code, Shown(poly.GetDeviceStatus()));
         }
 
         [Fact]
@@ -84,6 +92,23 @@ namespace RalleRia
             Assert.Contains("<- GO 6 230,450,670,4,5,3", traffic.ToString());
             Assert.Equal(0, Shown(poly.GetCurrentWavelength(ref sw, ref cw, ref lw, ref fwhm)));
             Assert.Equal(new[] { "495.0", "505.0", "515.0", "20" }, new[] { sw, cw, lw, fwhm });
+        }
+
+        [Fact]
+        public void SetWavelength_FindsAFractionalFwhmWhateverTheCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(0, Shown(poly.PolyConnect(WaveFile("POLY-S1 SN0001 500-510"))));
+                Assert.Equal(0, Shown(poly.SetWavelength("505.0", "12.5")));
+                Assert.Contains("<- GO 6 7,8,9,1,2,3", traffic.ToString());
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -109,6 +134,7 @@ namespace RalleRia
             string sw = "", cw = "", lw = "", fwhm = "";
 
             Assert.Equal(0, Shown(poly.ScanWavelength(500, 510, 10, 5, 0)));
+            Assert.Equal((int)Polymsg.MSG_DEVICE_BUSY, poly.ScanWavelength(500, 510, 10, 5, 0));
             Assert.True(scanned.Wait(10000));
             Assert.Equal(new[] { 3, 3, 3 }, events);
             string sent = traffic.ToString();
@@ -116,6 +142,22 @@ namespace RalleRia
             Assert.True(sent.IndexOf("<- GO 6 220,440,660,3,4,2") < sent.IndexOf("<- GO 6 320,540,760,5,6,0"));
             Assert.Equal(0, Shown(poly.GetCurrentWavelength(ref sw, ref cw, ref lw, ref fwhm)));
             Assert.Equal("510.0", cw);
+        }
+
+        [Fact]
+        public void ScanWavelength_ReachesAnEndThatIsAWholeStepAway()
+        {
+            CountdownEvent scanned = new CountdownEvent(2);
+            poly.EventPolyUiUpdate += m =>
+            {
+                Shown(m);
+                scanned.Signal();
+            };
+
+            Assert.Equal(0, Shown(poly.PolyConnect(WaveFile("POLY-S1 SN0001 500-510"))));
+            Assert.Equal(0, Shown(poly.ScanWavelength(505.0, 504.8, 20, 0.2, 0)));
+            Assert.True(scanned.Wait(3000));
+            Assert.Contains("<- GO 6 11,12,13,1,2,3", traffic.ToString());
         }
 
         [Fact]
