@@ -493,16 +493,16 @@ namespace RalleRia
                     {
                         foreach (string item in poly.waveData[indexw].Split(','))
                         {
-                            if( Convert.ToDouble(item.Split(':')[0], CultureInfo.InvariantCulture) ==fwhm)
+                            if( Convert.ToDouble(item.Split(':')[Index_fwhm], CultureInfo.InvariantCulture) ==fwhm)
                             {
                                 try
                                 {
-                                    poly.targetPosF1 = Convert.ToInt16(item.Split(':')[1]);
-                                    poly.targetPosF2 = Convert.ToInt16(item.Split(':')[2]);
-                                    poly.targetPosF3 = Convert.ToInt16(item.Split(':')[3]);
-                                    poly.targetPosF1W = Convert.ToInt16(item.Split(':')[4]);
-                                    poly.targetPosF2W = Convert.ToInt16(item.Split(':')[5]);
-                                    poly.targetPosF4W = Convert.ToInt16(item.Split(':')[6]);
+                                    poly.targetPosF1 = Convert.ToInt16(item.Split(':')[Index_f1]);
+                                    poly.targetPosF2 = Convert.ToInt16(item.Split(':')[Index_f2]);
+                                    poly.targetPosF3 = Convert.ToInt16(item.Split(':')[Index_f3]);
+                                    poly.targetPosF1W = Convert.ToInt16(item.Split(':')[Index_f1w]);
+                                    poly.targetPosF2W = Convert.ToInt16(item.Split(':')[Index_f2w]);
+                                    poly.targetPosF4W = Convert.ToInt16(item.Split(':')[Index_f4w]);
                                     return (int)Polymsg.MSG_NO_ERROR;
                                 }
                                 catch
