@@ -417,8 +417,6 @@ namespace RalleRia
 
         private int TaskScanFindwave()
         {
-            int command = 0;
-
             //파장 배열 생성
             if (ScanEnd > ScanStart)
                 waveCnt = (int)Math.Round((ScanEnd - ScanStart) / ScanStep, 6);
@@ -426,18 +424,18 @@ namespace RalleRia
                 waveCnt = (int)Math.Round((ScanStart - ScanEnd) / ScanStep, 6);
             wavelist = new double[waveCnt + 1];
 
-            for (command = 0; command <= waveCnt; command++)
+            for (int i = 0; i <= waveCnt; i++)
             {
                 double tmp;
                 if (ScanEnd > ScanStart)
-                    tmp = Math.Round(ScanStart + (command * ScanStep),1);
+                    tmp = Math.Round(ScanStart + (i * ScanStep),1);
                 else
-                    tmp = Math.Round(ScanStart - (command * ScanStep),1);
+                    tmp = Math.Round(ScanStart - (i * ScanStep),1);
 
                 int res = FindWave(tmp, ScanFwhm);
                 if (res==(int)Polymsg.MSG_NO_ERROR)
                 {
-                    wavelist[command] = tmp;
+                    wavelist[i] = tmp;
                 }
                 else
                 {
@@ -454,15 +452,12 @@ namespace RalleRia
         internal void TaskScanWave()
         {
             ScanRunning = true;
-            int command = 0;
-            double tmpwave = 0;
 
-            for (command = 0; command <= waveCnt; command++)
+            for (int i = 0; i <= waveCnt; i++)
             {
                 if (bScanWaveEnable == false)
                     break;                
-                tmpwave = wavelist[command];
-                int res = SetWavelength(tmpwave, ScanFwhm);
+                int res = SetWavelength(wavelist[i], ScanFwhm);
                 PolyUiEventHandler handler = EventPolyUiUpdate;
                 if (res == (int)Polymsg.MSG_NO_ERROR)
                 {
